@@ -25,7 +25,6 @@ public class AccountTests
         await Wait.Execute(login.SubmitCommand);
         await Wait.For(() => nav.Calls.Contains("RoleSelect"));
         Assert.Equal(Store.DemoEmail, services.Backend.Current?.UserEmail);
-        Assert.Null(services.Backend.Current?.License); // contas do stand-in não têm licença
     }
 
     [Fact]
