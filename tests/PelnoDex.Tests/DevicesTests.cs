@@ -19,10 +19,11 @@ public class DevicesTests
         var services = await _stub.LoginAsync();
         var nav = new RecordingNavigator();
         var home = new HomeViewModel(services, nav);
-        var thisPc = await Wait.For(() => home.Computers.FirstOrDefault(c => c.IsThisPc && c.Devices.Count == 2));
+        var local = await Wait.For(() => home.Computers.FirstOrDefault(c => c.IsThisPc)?.Devices.FirstOrDefault(d => d.BusId == "1-4"));
 
         // Partilhar e deixar de partilhar um dispositivo deste PC
-        await Wait.Execute(home.ToggleShareCommand, thisPc.Devices.Single(d => d.BusId == "1-4"));
+        Assert.False(local.IsShared);
+        await Wait.Execute(home.ToggleShareCommand, local);
         await Wait.For(async () => (await services.Backend.ListAccountDevicesAsync())
             .Any(d => d.HostName == Environment.MachineName && d.BusId == "1-4"));
         Assert.True(services.PostoAgent.Running);
