@@ -19,6 +19,8 @@ public abstract class ApiClient
         _http = new HttpClient { BaseAddress = new Uri(apiUrl.TrimEnd('/') + "/"), Timeout = TimeSpan.FromSeconds(30) };
     }
 
+    protected Uri BaseAddress => _http.BaseAddress!;
+
     public void SetToken(string? token) => _token = string.IsNullOrWhiteSpace(token) ? null : token;
 
     /// <summary>Faz o pedido; devolve o corpo como T, ou default quando o servidor responde 204.</summary>

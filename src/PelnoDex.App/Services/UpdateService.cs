@@ -7,9 +7,7 @@ namespace PelnoDex.App.Services;
 /// <summary>Procura versões novas da app e corre o instalador descarregado.</summary>
 public class UpdateService : ApiClient
 {
-    private readonly string _apiUrl;
-
-    public UpdateService(string apiUrl) : base(apiUrl) => _apiUrl = apiUrl;
+    public UpdateService(string apiUrl) : base(apiUrl) { }
 
     /// <summary>A versão mais recente, ou null quando esta (AppInfo.Version) já é a atual.</summary>
     public async Task<UpdateInfo?> CheckAsync(CancellationToken ct = default)
@@ -29,7 +27,7 @@ public class UpdateService : ApiClient
         try
         {
             using var http = new HttpClient();
-            var uri = new Uri(new Uri(_apiUrl), url);
+            var uri = new Uri(BaseAddress, url);
             var dir = Path.Combine(Path.GetTempPath(), "PelnoDex-update");
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, Path.GetFileName(uri.LocalPath));
