@@ -3,7 +3,7 @@
 // os bytes (já cifrados pelo EncryptedTunnel) nos dois sentidos.
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
+using PelnoDex.App.Services;
 
 namespace PelnoDex.Backend;
 
@@ -45,10 +45,10 @@ public class Relay : BackgroundService
         try
         {
             var stream = client.GetStream();
-            var parts = (await ReadLineAsync(stream, ct)).Split(' ', 3);
+            var parts = (await RelayLine.ReadAsync(stream, ct)).Split(' ', 3);
             if (parts.Length < 3 || _store.FindToken(parts[1]) is not { } owner)
             {
-                await WriteLineAsync(stream, "ERR Token inválido.", ct);
+                await RelayLine.WriteAsync(stream, "ERR Token inválido.", ct);
                 client.Dispose();
                 return;
             }
@@ -71,15 +71,15 @@ public class Relay : BackgroundService
             }
             if (posto is null)
             {
-                await WriteLineAsync(stream, refusal!, ct);
+                await RelayLine.WriteAsync(stream, refusal!, ct);
                 client.Dispose();
                 return;
             }
             using (client)
             using (posto)
             {
-                await WriteLineAsync(posto.GetStream(), "GO", ct);
-                await WriteLineAsync(stream, "OK", ct);
+                await RelayLine.WriteAsync(posto.GetStream(), "GO", ct);
+                await RelayLine.WriteAsync(stream, "OK", ct);
                 await Task.WhenAny(stream.CopyToAsync(posto.GetStream(), ct), posto.GetStream().CopyToAsync(stream, ct));
             }
         }
@@ -90,16 +90,5 @@ public class Relay : BackgroundService
     {
         try { return c.Client.Poll(0, SelectMode.SelectRead) && c.Client.Available == 0; }
         catch { return true; }
-    }
-
-    private static async Task WriteLineAsync(Stream s, string line, CancellationToken ct)
-        => await s.WriteAsync(Encoding.UTF8.GetBytes(line + "\n"), ct);
-
-    private static async Task<string> ReadLineAsync(Stream s, CancellationToken ct)
-    {
-        var bytes = new List<byte>();
-        var one = new byte[1];
-        while (bytes.Count < 4096 && await s.ReadAsync(one, ct) == 1 && one[0] != '\n') bytes.Add(one[0]);
-        return Encoding.UTF8.GetString(bytes.ToArray()).TrimEnd('\r');
     }
 }
