@@ -24,11 +24,12 @@ public static class BackendStub
         var store = app.Services.GetRequiredService<Store>();
 
         IResult Error(int status, string message) => Results.Json(new { error = message }, statusCode: status);
-        TokenOwner? Auth(HttpContext http)
+        string? Bearer(HttpContext http)
         {
             var header = http.Request.Headers.Authorization.ToString();
-            return store.FindToken(header.StartsWith("Bearer ") ? header["Bearer ".Length..] : null);
+            return header.StartsWith("Bearer ") ? header["Bearer ".Length..] : null;
         }
+        TokenOwner? Auth(HttpContext http) => store.FindToken(Bearer(http));
         IResult Unauthorized() => Error(401, "Sessão inválida ou expirada. Entra de novo.");
         object Session(Account a, string token) => new { userEmail = a.Email, token, license = a.License, logoUrl = (string?)null };
         object JobView(Job j) => new { j.Id, j.Posto, j.Label, j.ClientName, j.Lock, j.LockMessage, j.LockWallpaperUrl };
@@ -56,11 +57,11 @@ public static class BackendStub
             return Results.Ok(Session(account, store.IssueToken(account)));
         });
         app.MapGet("/api/auth/me", (HttpContext http) => Auth(http) is { Computer: null } o
-            ? Results.Ok(Session(o.Account, http.Request.Headers.Authorization.ToString()["Bearer ".Length..]))
+            ? Results.Ok(Session(o.Account, Bearer(http)!))
             : Unauthorized());
         app.MapPost("/api/auth/logout", (HttpContext http) =>
         {
-            lock (store.Gate) store.Tokens.Remove(http.Request.Headers.Authorization.ToString().Replace("Bearer ", ""));
+            lock (store.Gate) store.Tokens.Remove(Bearer(http) ?? "");
             return Results.NoContent();
         });
         app.MapGet("/api/plans", () => new[]

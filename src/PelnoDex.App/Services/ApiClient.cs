@@ -36,6 +36,11 @@ public abstract class ApiClient
         return await res.Content.ReadFromJsonAsync<T>(Json, ct).ConfigureAwait(false);
     }
 
+    /// <summary>Como SendAsync, mas uma resposta sem corpo é um erro.</summary>
+    protected async Task<T> SendRequiredAsync<T>(HttpMethod method, string path, object? body = null, CancellationToken ct = default)
+        => await SendAsync<T>(method, path, body, ct).ConfigureAwait(false)
+           ?? throw new InvalidOperationException("Resposta vazia do servidor.");
+
     protected Task SendAsync(HttpMethod method, string path, object? body = null, CancellationToken ct = default)
         => SendAsync<JsonElement>(method, path, body, ct);
 

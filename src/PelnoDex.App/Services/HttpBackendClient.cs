@@ -46,8 +46,7 @@ public class HttpBackendClient : ApiClient, IBackendClient
 
     private async Task<Session> StartSessionAsync(HttpMethod method, string path, object? body, CancellationToken ct)
     {
-        var session = await SendAsync<Session>(method, path, body, ct)
-            ?? throw new InvalidOperationException("Resposta vazia do servidor.");
+        var session = await SendRequiredAsync<Session>(method, path, body, ct);
         SetToken(session.Token);
         return Current = session;
     }

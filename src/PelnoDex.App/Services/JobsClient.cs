@@ -8,9 +8,8 @@ public class JobsClient : ApiClient
     public JobsClient(string apiUrl) : base(apiUrl) { }
 
     /// <summary>Inicia um trabalho no PC indicado; lockScreen decide se o cliente vê o ecrã de bloqueio.</summary>
-    public async Task<RemoteJob> StartJobAsync(string posto, bool lockScreen, CancellationToken ct = default)
-        => await SendAsync<RemoteJob>(HttpMethod.Post, "api/jobs", new { posto, @lock = lockScreen }, ct)
-           ?? throw new InvalidOperationException("Resposta vazia do servidor.");
+    public Task<RemoteJob> StartJobAsync(string posto, bool lockScreen, CancellationToken ct = default)
+        => SendRequiredAsync<RemoteJob>(HttpMethod.Post, "api/jobs", new { posto, @lock = lockScreen }, ct);
 
     public Task StopJobAsync(int id, CancellationToken ct = default)
         => SendAsync(HttpMethod.Post, $"api/jobs/{id}/stop", null, ct);
@@ -28,13 +27,11 @@ public class JobsClient : ApiClient
 
     /// <summary>Código curto para acoplar um PC de cliente a esta conta.</summary>
     public async Task<string> GenerateCodeAsync(string? label = null, CancellationToken ct = default)
-        => (await SendAsync<PairingCode>(HttpMethod.Post, "api/pairing/codes", new { label }, ct))?.Code
-           ?? throw new InvalidOperationException("Resposta vazia do servidor.");
+        => (await SendRequiredAsync<PairingCode>(HttpMethod.Post, "api/pairing/codes", new { label }, ct)).Code;
 
     /// <summary>Usa o código no PC do cliente; devolve o token próprio desse PC.</summary>
-    public async Task<ClaimResult> ClaimAsync(string code, string computer, CancellationToken ct = default)
-        => await SendAsync<ClaimResult>(HttpMethod.Post, "api/pairing/claim", new { code, computer }, ct)
-           ?? throw new InvalidOperationException("Resposta vazia do servidor.");
+    public Task<ClaimResult> ClaimAsync(string code, string computer, CancellationToken ct = default)
+        => SendRequiredAsync<ClaimResult>(HttpMethod.Post, "api/pairing/claim", new { code, computer }, ct);
 
     public Task AnnounceAsync(string computer, string ip, IReadOnlyList<UsbDevice> devices, CancellationToken ct = default)
         => SendAsync(HttpMethod.Post, "api/devices/announce", new { computer, ip, devices }, ct);

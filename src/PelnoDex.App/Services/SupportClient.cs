@@ -15,8 +15,7 @@ public class SupportClient : ApiClient
 
     /// <summary>Abre um ticket; devolve o seu id.</summary>
     public async Task<int> CreateAsync(string subject, string body, CancellationToken ct = default)
-        => (await SendAsync<TicketSummary>(HttpMethod.Post, "api/support/tickets", new { subject, body }, ct))?.Id
-           ?? throw new InvalidOperationException("Resposta vazia do servidor.");
+        => (await SendRequiredAsync<TicketSummary>(HttpMethod.Post, "api/support/tickets", new { subject, body }, ct)).Id;
 
     public Task ReplyAsync(int id, string text, CancellationToken ct = default)
         => SendAsync(HttpMethod.Post, $"api/support/tickets/{id}/messages", new { body = text }, ct);
