@@ -41,13 +41,13 @@ public class UsbipdWinServer : IShareServer
 
     public async Task ShareAsync(UsbDevice device, CancellationToken ct = default)
     {
-        await _tool.RunAsync($"bind --busid {device.BusId}", ct);
+        await _tool.RunElevatedAsync($"bind --busid {device.BusId}", ct);
         device.IsShared = true;
     }
 
     public async Task UnshareAsync(UsbDevice device, CancellationToken ct = default)
     {
-        await _tool.RunAsync($"unbind --busid {device.BusId}", ct);
+        await _tool.RunElevatedAsync($"unbind --busid {device.BusId}", ct);
         device.IsShared = false;
     }
 }
