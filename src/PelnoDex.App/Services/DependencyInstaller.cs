@@ -172,7 +172,7 @@ public class DependencyInstaller : IDependencyInstaller
     }
 
     /// <summary>Lança um instalador com elevação (UAC) e aguarda. Código 0 = ok.</summary>
-    private static async Task<int> RunElevatedAsync(string file, string args, CancellationToken ct)
+    internal static async Task<int> RunElevatedAsync(string file, string args, CancellationToken ct)
     {
         var psi = new ProcessStartInfo { FileName = file, Arguments = args, UseShellExecute = true, Verb = "runas", CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden };
         using var p = new Process { StartInfo = psi };
