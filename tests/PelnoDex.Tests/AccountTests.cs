@@ -85,6 +85,14 @@ public class AccountTests
         await Wait.Execute(support.ReplyCommand);
         await Wait.For(() => support.Messages.Count == 2);
         Assert.Equal(new[] { "Não aparece no outro PC.", "Já reiniciei." }, support.Messages.Select(m => m.Body));
+
+        // Trocar de ticket antes de a conversa anterior chegar mostra só a do ticket escolhido
+        var otherId = await services.Support.CreateAsync("Rato", "O rato não liga.");
+        support.Selected = (await services.Support.ListAsync()).Single(t => t.Id == otherId);
+        support.Selected = ticket;
+        await Wait.For(() => support.Messages.Count == 2);
+        await Task.Delay(500);
+        Assert.Equal(new[] { "Não aparece no outro PC.", "Já reiniciei." }, support.Messages.Select(m => m.Body));
     }
 
     [Fact]
@@ -100,6 +108,12 @@ public class AccountTests
 
             _stub.Store.Latest = original with { Version = AppInfo.Version };
             Assert.Null(await services.Updater.CheckAsync());
+
+            // O instalador só vem do anfitrião da API
+            var file = $"PelnoDex-Setup-{Guid.NewGuid():N}.exe";
+            var elsewhere = new UriBuilder(_stub.Url) { Host = "localhost", Path = "/downloads/" + file }.Uri;
+            Assert.False(await services.Updater.DownloadAndApplyAsync(elsewhere.ToString()));
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "PelnoDex-update", file)));
         }
         finally { _stub.Store.Latest = original; }
     }

@@ -55,8 +55,15 @@ public class DevicesTests
             await Wait.For(() => remote.AttachedPort);
             Assert.True(remote.IsShared);
             lock (_stub.UsbIpLines) Assert.Contains("OP_REQ_IMPORT 2-1", _stub.UsbIpLines);
+            // Com outro ligado, desligar um não fecha o OperarBridge; desligar o último fecha
+            var second = home.Computers.Single(c => c.Name == ClientPc).Devices.First(d => d.BusId == "1-4");
+            await Wait.Execute(home.ToggleAttachCommand, second);
+            await Wait.For(() => second.AttachedPort);
             await Wait.Execute(home.ToggleAttachCommand, remote);
             await Wait.For(() => !remote.IsShared && remote.AttachedPort is null);
+            Assert.True(services.OperarBridge.Running);
+            await Wait.Execute(home.ToggleAttachCommand, second);
+            await Wait.For(() => !second.IsShared);
             Assert.False(services.OperarBridge.Running);
 
             // Trabalho remoto: o cliente vê-o ativo, mensagens nos dois sentidos, e terminar acaba-o
@@ -71,6 +78,16 @@ public class DevicesTests
             await Wait.For(async () => (await client.GetMessagesAsync(job.Id, 0)).Messages.Any(m => m.Sender == "tech" && m.Body == "Olá, vou ligar a impressora."));
             await client.SendMessageAsync(job.Id, "client", "Obrigado");
             await Wait.For(() => home.JobMessages.Any(m => m.Sender == "client" && m.Body == "Obrigado"));
+
+            // Terminar com a sessão expirada falha: o trabalho continua ativo e o cliente bloqueado
+            var token = services.Backend.Current!.Token;
+            TokenOwner? owner;
+            lock (_stub.Store.Gate) _stub.Store.Tokens.Remove(token, out owner);
+            await Wait.Execute(home.StopJobCommand);
+            await Wait.For(() => home.Status.StartsWith("Não consegui terminar o trabalho"));
+            Assert.True(home.IsJobActive);
+            Assert.NotNull(await client.GetActiveJobAsync(ClientPc));
+            lock (_stub.Store.Gate) _stub.Store.Tokens[token] = owner!;
 
             await Wait.Execute(home.StopJobCommand);
             await Wait.For(async () => (await client.GetMessagesAsync(job.Id, 0)).Status == "ended");

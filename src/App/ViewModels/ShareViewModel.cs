@@ -145,9 +145,10 @@ public class ShareViewModel : ObservableObject
             _services.Jobs.SetToken(_services.Backend.Current?.Token ?? "");
             PairingCode = await _services.Jobs.GenerateCodeAsync();
         }
-        catch
+        catch (Exception ex)
         {
             PairingCode = null;
+            Status = "Não consegui gerar o código: " + ex.Message;
         }
         finally { IsBusy = false; }
     }

@@ -18,6 +18,7 @@ public class SupportViewModel : ObservableObject
     private string _newSubject = "";
     private string _newBody = "";
     private string _replyInput = "";
+    private int _messagesLoad; // só o último pedido de mensagens enche a conversa
 
     public ObservableCollection<TicketSummary> Tickets { get; } = new();
     public ObservableCollection<TicketMessageDto> Messages { get; } = new();
@@ -67,9 +68,10 @@ public class SupportViewModel : ObservableObject
 
     private async Task LoadMessagesAsync()
     {
+        var load = ++_messagesLoad;
         Messages.Clear();
         if (Selected is null) return;
-        try { foreach (var m in await _services.Support.MessagesAsync(Selected.Id)) Messages.Add(m); }
+        try { foreach (var m in await _services.Support.MessagesAsync(Selected.Id)) if (load == _messagesLoad) Messages.Add(m); }
         catch (Exception ex) { Status = ex.Message; }
     }
 
@@ -99,7 +101,7 @@ public class SupportViewModel : ObservableObject
             await _services.Support.ReplyAsync(Selected.Id, text);
             await LoadMessagesAsync();
         }
-        catch (Exception ex) { Status = ex.Message; }
+        catch (Exception ex) { ReplyInput = text; Status = ex.Message; }
         finally { IsBusy = false; }
     }
 }

@@ -21,13 +21,14 @@ public class UpdateService : ApiClient
         catch { return null; }
     }
 
-    /// <summary>Descarrega o instalador e inicia-o; true quando arrancou.</summary>
+    /// <summary>Descarrega o instalador do anfitrião da API e inicia-o; true quando arrancou.</summary>
     public async Task<bool> DownloadAndApplyAsync(string url, CancellationToken ct = default)
     {
         try
         {
             using var http = new HttpClient();
             var uri = new Uri(BaseAddress, url);
+            if (uri.GetLeftPart(UriPartial.Authority) != BaseAddress.GetLeftPart(UriPartial.Authority)) return false; // outro anfitrião
             var dir = Path.Combine(Path.GetTempPath(), "PelnoDex-update");
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, Path.GetFileName(uri.LocalPath));

@@ -19,7 +19,9 @@ public class WmiUsbDeviceEnumerator : IUsbDeviceEnumerator
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         using var s = new ManagementObjectSearcher(
             "SELECT Name, Manufacturer, Service, PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'USB\\\\VID_%'");
-        foreach (ManagementObject o in s.Get()) {
+        using var found = s.Get();
+        foreach (ManagementObject o in found) {
+            using var item = o;
             ct.ThrowIfCancellationRequested();
             var pnp = o["PNPDeviceID"] as string ?? "";
             var m = VidPidRegex.Match(pnp);

@@ -129,6 +129,7 @@ public class ClientViewModel : ObservableObject
         catch (Exception ex)
         {
             Status = $"Ligado, mas houve um aviso: {ex.Message}";
+            _services.PostoAgent.Start(_token, _computer);
         }
     }
 
@@ -190,7 +191,8 @@ public class ClientViewModel : ObservableObject
         if (_jobId is not { } id) return;
         var text = ChatInput.Trim();
         ChatInput = "";
-        try { await _services.Jobs.SendMessageAsync(id, "client", text, _cts.Token); } catch { }
+        try { await _services.Jobs.SendMessageAsync(id, "client", text, _cts.Token); }
+        catch (Exception ex) { ChatInput = text; Status = "Não consegui enviar a mensagem: " + ex.Message; }
     }
 
     private void Unpair()

@@ -49,10 +49,11 @@ namespace PelnoDex.App.ViewModels
             RefreshCommand = new RelayCommand(() => LoadAsync(false), () => !IsBusy);
             InstallCommand = new RelayCommand(InstallAsync, () => !IsBusy);
             GenerateCodeCommand = new RelayCommand(GenerateCodeAsync, () => !IsBusy);
-            SupportCommand = new RelayCommand(() => { _cts.Cancel(); _navigator.NavigateToSupport(); });
+            SupportCommand = new RelayCommand(() => { _cts.Cancel(); _chatCts?.Cancel(); _navigator.NavigateToSupport(); });
             LogoutCommand = new RelayCommand(async () =>
             {
                 _cts.Cancel();
+                _chatCts?.Cancel();
                 _services.PostoAgent.Stop();
                 _services.OperarBridge.Stop();
                 CredentialStore.Clear();
@@ -260,7 +261,7 @@ namespace PelnoDex.App.ViewModels
                 if (device.IsShared && device.AttachedPort is int port)
                 {
                     await _services.Client.DetachAsync(port);
-                    if (_attachViaRelay) _services.OperarBridge.Stop();
+                    if (_attachViaRelay && _attached.Keys.All(k => k == Key(device))) _services.OperarBridge.Stop(); // só sem outro ligado
                     device.IsShared = false;
                     device.AttachedPort = null;
                     _attached.Remove(Key(device));
@@ -288,7 +289,7 @@ namespace PelnoDex.App.ViewModels
             }
             catch (Exception ex)
             {
-                if (_services.OperarBridge.Running && device?.IsShared != true) _services.OperarBridge.Stop();
+                if (_services.OperarBridge.Running && device?.IsShared != true && _attached.Count == 0) _services.OperarBridge.Stop();
                 Status = ex.Message;
             }
             finally { IsBusy = false; }
@@ -324,7 +325,8 @@ namespace PelnoDex.App.ViewModels
         private async Task StopJobAsync()
         {
             if (_jobId is not int id) return;
-            try { await _services.Jobs.StopJobAsync(id); } catch { }
+            try { await _services.Jobs.StopJobAsync(id); }
+            catch (Exception ex) { Status = "Não consegui terminar o trabalho: " + ex.Message; return; }
             _chatCts?.Cancel();
             IsJobActive = false;
             _jobId = null;
@@ -336,7 +338,8 @@ namespace PelnoDex.App.ViewModels
             if (_jobId is not int id) return;
             var text = ChatInput.Trim();
             ChatInput = "";
-            try { await _services.Jobs.SendMessageAsync(id, "tech", text); } catch { }
+            try { await _services.Jobs.SendMessageAsync(id, "tech", text); }
+            catch (Exception ex) { ChatInput = text; Status = "Não consegui enviar a mensagem: " + ex.Message; }
         }
 
         private async Task ChatLoopAsync(int jobId, CancellationToken ct)
@@ -370,7 +373,7 @@ namespace PelnoDex.App.ViewModels
         {
             IsBusy = true;
             try { _services.Jobs.SetToken(_services.Backend.Current?.Token ?? ""); PairingCode = await _services.Jobs.GenerateCodeAsync(null); }
-            catch { PairingCode = null; }
+            catch (Exception ex) { PairingCode = null; Status = "Não consegui gerar o código: " + ex.Message; }
             finally { IsBusy = false; }
         }
 

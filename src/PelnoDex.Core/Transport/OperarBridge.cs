@@ -23,8 +23,8 @@ public class OperarBridge
     /// <summary>Abre a porta local para o PC pcName da conta do token; devolve-a.</summary>
     public int Start(string token, string pcName)
     {
-        Stop();
-        _cts = new CancellationTokenSource();
+        _listener?.Stop(); // as sessões abertas (dispositivos já ligados) seguem
+        _cts ??= new CancellationTokenSource();
         _listener = new TcpListener(IPAddress.Loopback, 0);
         _listener.Start();
         _ = AcceptAsync(_listener, token, pcName, _cts.Token);

@@ -85,10 +85,11 @@ public class MainViewModel : ObservableObject, INavigator
             SyncTokens(token);
             NavigateToRoleSelect();
         }
-        catch
+        catch (InvalidOperationException)
         {
             CredentialStore.Clear(); // token no longer valid
         }
+        catch { /* offline: keep the token for the next start */ }
     }
 
     /// <summary>The currently displayed page.</summary>

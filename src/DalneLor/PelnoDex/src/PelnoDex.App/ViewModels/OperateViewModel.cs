@@ -23,6 +23,7 @@ public class OperateViewModel : ObservableObject
     private bool _isBusy;
     private string _host;
     private bool _attachViaRelay;
+    private bool _searchResults; // a lista mostra uma procura direta, não a conta
 
     // remote-access job
     private int? _jobId;
@@ -50,7 +51,7 @@ public class OperateViewModel : ObservableObject
         StartJobCommand = new RelayCommand(StartJobAsync, () => Selected?.HostName is not null && !IsJobActive && !IsBusy);
         StopJobCommand = new RelayCommand(StopJobAsync, () => IsJobActive);
         SendChatCommand = new RelayCommand(SendChatAsync, () => IsJobActive && !string.IsNullOrWhiteSpace(ChatInput));
-        BackCommand = new RelayCommand(() => { _cts.Cancel(); _navigator.NavigateToRoleSelect(); });
+        BackCommand = new RelayCommand(() => { _cts.Cancel(); _chatCts?.Cancel(); _services.OperarBridge.Stop(); _navigator.NavigateToRoleSelect(); });
 
         DevicesView = CollectionViewSource.GetDefaultView(Devices);
         DevicesView.GroupDescriptions.Add(new PropertyGroupDescription("HostName"));
@@ -152,7 +153,8 @@ public class OperateViewModel : ObservableObject
     private async Task StopJobAsync()
     {
         if (_jobId is not { } id) return;
-        try { await _services.Jobs.StopJobAsync(id); } catch { /* even if it fails, we close locally */ }
+        try { await _services.Jobs.StopJobAsync(id); }
+        catch (Exception ex) { Status = "Não consegui terminar o trabalho: " + ex.Message; return; }
         _chatCts?.Cancel();
         IsJobActive = false;
         _jobId = null;
@@ -164,7 +166,8 @@ public class OperateViewModel : ObservableObject
         if (_jobId is not { } id) return;
         var text = ChatInput.Trim();
         ChatInput = "";
-        try { await _services.Jobs.SendMessageAsync(id, "tech", text); } catch { /* displayed on next poll */ }
+        try { await _services.Jobs.SendMessageAsync(id, "tech", text); }
+        catch (Exception ex) { ChatInput = text; Status = "Não consegui enviar a mensagem: " + ex.Message; }
     }
 
     /// <summary>Polls the job messages and detects the job being terminated by the client.</summary>
@@ -204,8 +207,10 @@ public class OperateViewModel : ObservableObject
             var usbs = await _services.Backend.ListAccountDevicesAsync(_cts.Token);
             // preserve the selection by PC+port (non-destructive refresh)
             var selKey = Selected switch { null => null, var s => $"{s.HostName}|{s.BusId}|{s.HardwareId}" };
+            var attached = Devices.Where(d => d.IsShared).ToList(); // os ligados mantêm o estado e a porta
             Devices.Clear();
-            foreach (var d in usbs) Devices.Add(d);
+            foreach (var d in usbs) Devices.Add(attached.FirstOrDefault(a => $"{a.HostName}|{a.BusId}|{a.HardwareId}" == $"{d.HostName}|{d.BusId}|{d.HardwareId}") ?? d);
+            if (!quiet) _searchResults = false;
             DevicesView.Refresh();
             if (selKey is not null)
                 Selected = Devices.FirstOrDefault(d => $"{d.HostName}|{d.BusId}|{d.HardwareId}" == selKey);
@@ -226,7 +231,7 @@ public class OperateViewModel : ObservableObject
         {
             try { await Task.Delay(5000, _cts.Token); } catch { break; }
             if (_cts.IsCancellationRequested) break;
-            if (IsBusy) continue;
+            if (IsBusy || _searchResults) continue;
             await LoadFromAccountAsync(quiet: true);
         }
     }
@@ -240,6 +245,7 @@ public class OperateViewModel : ObservableObject
             var usbs = await _services.Client.ListRemoteAsync(Host.Trim());
             Devices.Clear();
             foreach (var d in usbs) Devices.Add(d);
+            _searchResults = true;
             Status = Devices.Count == 0
                 ? Host + " não está a partilhar dispositivos (ou não é alcançável na porta 3240)."
                 : $"{Devices.Count} dispositivo(s) partilhado(s) por {Host}.";
@@ -284,7 +290,7 @@ public class OperateViewModel : ObservableObject
             if (Selected.IsShared && Selected.AttachedPort is { } p)
             {
                 await _services.Client.DetachAsync(p);
-                if (_attachViaRelay) _services.OperarBridge.Stop();
+                if (_attachViaRelay && !Devices.Any(d => d.IsShared && d != Selected)) _services.OperarBridge.Stop(); // só sem outro ligado
                 Selected.IsShared = false;
                 Selected.AttachedPort = null;
                 Status = "Desligado: " + Selected.DisplayName;
@@ -326,7 +332,7 @@ public class OperateViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            if (_services.OperarBridge.Running && Selected?.IsShared != true) _services.OperarBridge.Stop();
+            if (_services.OperarBridge.Running && Selected?.IsShared != true && !Devices.Any(d => d.IsShared)) _services.OperarBridge.Stop();
             Status = ex.Message;
         }
         finally
