@@ -17,9 +17,9 @@ public static class EncryptedTunnel
     /// <summary>Faz o handshake ECDH, depois bombeia bytes nos dois sentidos com cifra. isPosto define qual chave usa para TX vs RX.</summary>
     public static async Task BridgeAsync(Stream relay, Stream local, bool isPosto, CancellationToken ct)
     {
-        var (key, key2) = await HandshakeAsync(relay, isPosto, ct);
-        using var tx = new AesGcm(key, TagSize);
-        using var rx = new AesGcm(key2, TagSize);
+        var (txKey, rxKey) = await HandshakeAsync(relay, isPosto, ct);
+        using var tx = new AesGcm(txKey, TagSize);
+        using var rx = new AesGcm(rxKey, TagSize);
         var t1 = PumpPlainToEncryptedAsync(local, relay, tx, ct);
         var t2 = PumpEncryptedToPlainAsync(relay, local, rx, ct);
         await Task.WhenAny(t1, t2); // termina quando um dos sentidos acabar

@@ -39,9 +39,9 @@ public class ClientViewModel : ObservableObject
         SendCommand = new RelayCommand(SendAsync, () => _jobId is not null && !string.IsNullOrWhiteSpace(ChatInput));
         UnpairCommand = new RelayCommand(Unpair);
 
-        if (CredentialStore.LoadClient() is var (t, c))
+        if (CredentialStore.LoadClient() is var (token, computer))
         {
-            _token = t; _computer = c;
+            _token = token; _computer = computer;
             _services.Jobs.SetToken(_token);
             _ = StartupAsync();
             _ = PollLoopAsync();
@@ -153,7 +153,7 @@ public class ClientViewModel : ObservableObject
                         IsWorking = true;
                         ((RelayCommand)SendCommand).RaiseCanExecuteChanged();
                     }
-                    var (msgs, job2) = await _services.Jobs.GetMessagesAsync(job.Id, _lastMsgId, _cts.Token);
+                    var (msgs, jobStatus) = await _services.Jobs.GetMessagesAsync(job.Id, _lastMsgId, _cts.Token);
                     foreach (var m in msgs)
                     {
                         Messages.Add(m);
@@ -167,7 +167,7 @@ public class ClientViewModel : ObservableObject
                                 _services.Notifications.Notify("Mensagem do técnico", m.Body);
                     }
                     _chatFirstBatch = false;
-                    if (job2 == "ended") EndJob();
+                    if (jobStatus == "ended") EndJob();
                 }
                 else if (IsWorking)
                 {

@@ -69,10 +69,10 @@ public class MainViewModel : ObservableObject, INavigator
     private async Task TryResumeAsync()
     {
         // client install — resume the client session
-        if (CredentialStore.LoadClient() is var cc && cc is not null)
+        if (CredentialStore.LoadClient() is { } client)
         {
-            _services.Jobs.SetToken(cc.Value.token);
-            _services.Telemetry.SetToken(cc.Value.token);
+            _services.Jobs.SetToken(client.token);
+            _services.Telemetry.SetToken(client.token);
             NavigateToClient();
             return;
         }

@@ -307,12 +307,12 @@ public class OperateViewModel : ObservableObject
 
                 // For devices from the account we use the normal protocol through
                 // the relay (local proxy).
-                int? verifyAnswer = null;
+                int? tcpPort = null;
                 string target;
                 if (!string.IsNullOrWhiteSpace(Selected.HostName))
                 {
                     var tok = _services.Backend.Current?.Token ?? "";
-                    verifyAnswer = _services.OperarBridge.Start(tok, Selected.HostName!);
+                    tcpPort = _services.OperarBridge.Start(tok, Selected.HostName!);
                     target = "127.0.0.1";
                     _attachViaRelay = true;
                 }
@@ -322,7 +322,7 @@ public class OperateViewModel : ObservableObject
                     if (string.IsNullOrWhiteSpace(target)) { Status = "Sem endereço do Posto. Procura na conta, ou escreve o IP."; return; }
                     _attachViaRelay = false;
                 }
-                var port = await _services.Client.AttachAsync(target, Selected, verifyAnswer);
+                var port = await _services.Client.AttachAsync(target, Selected, tcpPort);
                 var via = _attachViaRelay ? "via relay" : target;
                 Status = $"Ligado: {Selected.DisplayName} ({Selected.HostName ?? via}) na porta {port} — o Windows deteta-o como local.";
                 _services.Telemetry.Track("attach_device", new { device = Selected.DisplayName, viaRelay = _attachViaRelay });
