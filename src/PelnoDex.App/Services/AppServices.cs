@@ -32,7 +32,7 @@ public class AppServices
 
         var apiUrl = string.IsNullOrWhiteSpace(apiEnv) ? DefaultApiUrl : apiEnv;
         Backend = useFake
-            ? (IBackendClient)new FakeBackendClient()
+            ? new FakeBackendClient()
             : new HttpBackendClient(apiUrl);
         Enumerator = new WmiUsbDeviceEnumerator();
         Server = new UsbipdWinServer();

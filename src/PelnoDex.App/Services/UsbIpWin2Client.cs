@@ -39,7 +39,7 @@ public class UsbIpWin2Client : IAttachClient
     /// <summary>Liga o dispositivo de host (na porta TCP dada, ou a 3240); devolve a porta local do usbip.</summary>
     public async Task<int> AttachAsync(string host, UsbDevice device, int? tcpPort = null, CancellationToken ct = default)
     {
-        var output = await _tool.RunAsync($"--tcp-port {tcpPort ?? 3240} attach --remote {host} --bus-id {device.BusId}", ct);
+        var output = await _tool.RunAsync($"--tcp-port {tcpPort ?? PostoAgent.UsbIpPort} attach --remote {host} --bus-id {device.BusId}", ct);
         var m = AttachedPort.Match(output);
         if (!m.Success) throw new InvalidOperationException("O usbip não indicou a porta: " + output.Trim());
         var port = int.Parse(m.Groups["port"].Value);

@@ -88,7 +88,7 @@ namespace PelnoDex.App.ViewModels
         public bool HasActiveLicense => _services.Backend.Current?.License?.IsActive == true;
 
         // ----- Pairing code -----
-        public string PairingCode { get => _pairingCode; private set { if (SetProperty(ref _pairingCode, value)) OnPropertyChanged("HasPairingCode"); } }
+        public string PairingCode { get => _pairingCode; private set { if (SetProperty(ref _pairingCode, value)) OnPropertyChanged(nameof(HasPairingCode)); } }
         public bool HasPairingCode => !string.IsNullOrWhiteSpace(PairingCode);
 
         // ----- Remote job -----
@@ -187,7 +187,7 @@ namespace PelnoDex.App.ViewModels
 
             // Remove computers that are gone.
             for (int i = Computers.Count - 1; i >= 0; i--)
-                if (!groups.Any(d => d.name == Computers[i].Name)) Computers.RemoveAt(i);
+                if (!groups.Any(g => g.name == Computers[i].Name)) Computers.RemoveAt(i);
 
             foreach (var (name, isThis, devices) in groups)
             {
@@ -372,7 +372,7 @@ namespace PelnoDex.App.ViewModels
         private async Task GenerateCodeAsync()
         {
             IsBusy = true;
-            try { _services.Jobs.SetToken(_services.Backend.Current?.Token ?? ""); PairingCode = await _services.Jobs.GenerateCodeAsync(null); }
+            try { _services.Jobs.SetToken(_services.Backend.Current?.Token ?? ""); PairingCode = await _services.Jobs.GenerateCodeAsync(); }
             catch (Exception ex) { PairingCode = null; Status = "Não consegui gerar o código: " + ex.Message; }
             finally { IsBusy = false; }
         }

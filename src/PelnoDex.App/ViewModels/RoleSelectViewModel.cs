@@ -66,8 +66,7 @@ public class RoleSelectViewModel : ObservableObject
         {
             // set the token first, otherwise the request fails and no code is shown
             _services.Jobs.SetToken(_services.Backend.Current?.Token ?? "");
-            var code = await _services.Jobs.GenerateCodeAsync(null);
-            PairingCode = code;
+            PairingCode = await _services.Jobs.GenerateCodeAsync();
         }
         catch
         {

@@ -101,8 +101,7 @@ public class ShareViewModel : ObservableObject
             }
             else
             {
-                var local = await _services.Enumerator.ListLocalAsync();
-                Replace(local);
+                Replace(await _services.Enumerator.ListLocalAsync());
                 if (!quiet) Status = _services.Server.StatusText;
             }
         }
